@@ -1,0 +1,10 @@
+using System;
+
+namespace BraveNo
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main(string[] args) { App.Run(args); }
+    }
+}
